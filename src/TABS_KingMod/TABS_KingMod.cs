@@ -141,7 +141,7 @@ namespace TABS_KingMod
                 {
                     string name = unitField.unitBlueprint.Entity.Name;
                     
-                    if (name  == "king")
+                    if (name  == "king" && !invulnerable)
                     {
                         __instance.SetInvulnerable(true);
                     }
