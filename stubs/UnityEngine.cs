@@ -473,16 +473,9 @@ namespace UnityEngine.Events
 {
     public class UnityEvent
     {
-        private Action listeners;
-
-        public void AddListener(Action call)
-        {
-            listeners += call;
-        }
-
+        // Nothing in the stand-in listens to a unit's events.
         public void Invoke()
         {
-            listeners?.Invoke();
         }
     }
 }
