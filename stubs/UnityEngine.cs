@@ -96,7 +96,7 @@ namespace UnityEngine
             copy.transform.position = parent != null ? parent.position : original.transform.position;
             foreach (Component component in original.components.Where(component => !(component is Transform)))
             {
-                Component clone = (Component)component.MemberwiseCopy();
+                Component clone = (Component)component.MemberwiseClone();
                 clone.gameObject = copy;
                 copy.components.Add(clone);
                 Engine.Call(clone, "Awake");
@@ -106,11 +106,6 @@ namespace UnityEngine
                 Instantiate(child.gameObject, copy.transform);
             }
             return copy;
-        }
-
-        internal object MemberwiseCopy()
-        {
-            return MemberwiseClone();
         }
     }
 
