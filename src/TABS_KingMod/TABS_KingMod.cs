@@ -321,7 +321,7 @@ namespace TABS_KingMod
     // 必杀
     public class Kill : GameState.GameStateListener
     {
-        private Unit unit1;
+        private Unit unit;
         private TeamSystem m_teamSystem;
         private bool OnBattle;
         public override void OnEnterBattleState()
@@ -338,8 +338,7 @@ namespace TABS_KingMod
         /// </summary>
         public void Start()
         {
-            Unit UnitAA = GetComponentInParent<Unit>();
-            unit1 = UnitAA;
+            unit = GetComponentInParent<Unit>();
             m_teamSystem = World.Active.GetOrCreateManager<TeamSystem>();
             
         }
@@ -350,7 +349,7 @@ namespace TABS_KingMod
         public void Update()
         {
             if(OnBattle){
-                List<Unit> enemyUnits = (unit1.Team == Team.Blue)
+                List<Unit> enemyUnits = (unit.Team == Team.Blue)
                         ? m_teamSystem.GetTeamUnits(Team.Red)
                         : m_teamSystem.GetTeamUnits(Team.Blue);
 
@@ -362,8 +361,8 @@ namespace TABS_KingMod
 
                 // 按距离排序
                 enemyUnits.Sort((x, y) => 
-                    Vector3.Distance(unit1.data.mainRig.position, x.data.mainRig.position)
-                        .CompareTo(Vector3.Distance(unit1.data.mainRig.position, y.data.mainRig.position)));
+                    Vector3.Distance(unit.data.mainRig.position, x.data.mainRig.position)
+                        .CompareTo(Vector3.Distance(unit.data.mainRig.position, y.data.mainRig.position)));
 
                 // 取最近的敌人
                 Unit target = enemyUnits[0];
@@ -371,21 +370,21 @@ namespace TABS_KingMod
 
                 // Every rig of the king is set to the target's main rig position, not only the
                 // main rig, so the whole body moves together.
-                Vector3 targetPosRigidbody = target.data.mainRig.position;
-                for (int i = 0; i < unit1.data.allRigs.AllRigs.Length; i++)
+                Vector3 targetPosition = target.data.mainRig.position;
+                for (int i = 0; i < unit.data.allRigs.AllRigs.Length; i++)
                 {
-                    unit1.data.allRigs.AllRigs[i].position = targetPosRigidbody;
+                    unit.data.allRigs.AllRigs[i].position = targetPosition;
                 }
                 // Die is routed through the patched overload with the king as damager. The dead
                 // flags and zero health are set afterwards in every case.
-                target.data.healthHandler.Die(unit1);
+                target.data.healthHandler.Die(unit);
                 target.dead = true;
                 target.data.health = 0;
                 target.data.Dead = true;
 
             }
             else{
-                List<Unit> enemyUnits = (unit1.Team == Team.Blue)
+                List<Unit> enemyUnits = (unit.Team == Team.Blue)
                         ? m_teamSystem.GetTeamUnits(Team.Red)
                         : m_teamSystem.GetTeamUnits(Team.Blue);
 
@@ -396,17 +395,17 @@ namespace TABS_KingMod
 
                 // 按距离排序
                 enemyUnits.Sort((x, y) => 
-                    Vector3.Distance(unit1.data.mainRig.position, x.data.mainRig.position)
-                        .CompareTo(Vector3.Distance(unit1.data.mainRig.position, y.data.mainRig.position)));
+                    Vector3.Distance(unit.data.mainRig.position, x.data.mainRig.position)
+                        .CompareTo(Vector3.Distance(unit.data.mainRig.position, y.data.mainRig.position)));
 
                 // 取最近的敌人
                 Unit target = enemyUnits[0];
 
 
-                Vector3 targetPosRigidbody = target.data.mainRig.position;
-                for (int i = 0; i < unit1.data.allRigs.AllRigs.Length; i++)
+                Vector3 targetPosition = target.data.mainRig.position;
+                for (int i = 0; i < unit.data.allRigs.AllRigs.Length; i++)
                 {
-                    unit1.data.allRigs.AllRigs[i].position = targetPosRigidbody;
+                    unit.data.allRigs.AllRigs[i].position = targetPosition;
                 }
             }
         }
