@@ -88,12 +88,12 @@ namespace TABS_KingMod
             private static bool Prefix(HealthHandler __instance, Unit damager)
             {
                 // 获取私有字段 unit
-                var unitField = Traverse.Create(__instance).Field("unit").GetValue<Unit>();
+                var unit = Traverse.Create(__instance).Field("unit").GetValue<Unit>();
 
 
-                if (unitField != null && unitField.unitBlueprint != null)
+                if (unit != null && unit.unitBlueprint != null)
                 {
-                    string name = unitField.unitBlueprint.Entity.Name;
+                    string name = unit.unitBlueprint.Entity.Name;
                     if (name == "king")
                     {
                         return false;
@@ -111,11 +111,11 @@ namespace TABS_KingMod
             // This is the same guard for the bool overload of Die.
             private static bool Prefix(HealthHandler __instance, bool wasKilledRemotely)
             {
-                var unitField = Traverse.Create(__instance).Field("unit").GetValue<Unit>();
+                var unit = Traverse.Create(__instance).Field("unit").GetValue<Unit>();
 
-                if (unitField != null && unitField.unitBlueprint != null)
+                if (unit != null && unit.unitBlueprint != null)
                 {
-                    string name = unitField.unitBlueprint.Entity.Name;
+                    string name = unit.unitBlueprint.Entity.Name;
                     if (name == "king")
                     {
                         return false;
@@ -135,11 +135,11 @@ namespace TABS_KingMod
             /// </summary>
             private static void Postfix(HealthHandler __instance, bool invulnerable)
             {
-                var unitField = Traverse.Create(__instance).Field("unit").GetValue<Unit>();
+                var unit = Traverse.Create(__instance).Field("unit").GetValue<Unit>();
                 
-                if (unitField != null && unitField.unitBlueprint != null)
+                if (unit != null && unit.unitBlueprint != null)
                 {
-                    string name = unitField.unitBlueprint.Entity.Name;
+                    string name = unit.unitBlueprint.Entity.Name;
                     
                     if (name  == "king" && !invulnerable)
                     {
@@ -213,8 +213,7 @@ namespace TABS_KingMod
                 data.Dead = true;
                 // Dead is set only after the death events and the achievement check have run, so
                 // those listeners still see the flag as false.
-                Unit unit = data.unit;
-                unit.dead = true;
+                data.unit.dead = true;
 
                 // 播放死亡音效
                 UnitSounds sounds = traverse.Field("sounds").GetValue<UnitSounds>();
@@ -262,17 +261,17 @@ namespace TABS_KingMod
                     Rigidbody mainRig = data.mainRig;
                     if (mainRig != null)
                     {
-                        Collider[] collidersField = traverse.Field("colliders").GetValue<Collider[]>();
+                        Collider[] colliders = traverse.Field("colliders").GetValue<Collider[]>();
                         // The sphere radius is picked between 1 and 2. The hit count never exceeds
                         // the length of the colliders buffer, and only the first teammate found
                         // gets shift set.
                         int count = Physics.OverlapSphereNonAlloc(
                             mainRig.position,
                             UnityEngine.Random.Range(1f, 2f),
-                            collidersField);
+                            colliders);
                         for (int i = 0; i < count; i++)
                         {
-                            var input = collidersField[i].GetComponentInParent<GeneralInput>();
+                            var input = colliders[i].GetComponentInParent<GeneralInput>();
                             if (input != null)
                             {
                                 var candidate = input.GetComponentInParent<Unit>();
