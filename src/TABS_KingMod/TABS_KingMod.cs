@@ -444,20 +444,20 @@ namespace TABS_KingMod
             new Harmony(UnitManager.modname).PatchAll();
 
             //把UnitManager.cs导出的操作无缝接入SLMA的操作中,直接一个转移
-            GOSLMA.EditWeapons = GOSLMA.EditWeapons == null ? new Action<GameObject, Landfall.TABS.Team, Landfall.TABS.Unit, MeleeWeapon, RangeWeapon, LandfallContentDatabase>(UnitManager.EditWeapons) : (Action<GameObject, Landfall.TABS.Team, Landfall.TABS.Unit, MeleeWeapon, RangeWeapon, LandfallContentDatabase>)Delegate.Combine(new Action<GameObject, Landfall.TABS.Team, Landfall.TABS.Unit, MeleeWeapon, RangeWeapon, LandfallContentDatabase>(UnitManager.EditWeapons), GOSLMA.EditWeapons);
+            GOSLMA.EditWeapons = UnitManager.EditWeapons + GOSLMA.EditWeapons;
             // Each hook is built with this mod's handler first, so it runs before any handler
             // already registered. When a hook is null, the handler alone is assigned.
-            GOSLMA.EditClothes = GOSLMA.EditClothes == null ? new Action<GameObject, Landfall.TABS.CharacterItem, Landfall.TABS.PropItemData, Landfall.TABS.Unit, int, LandfallContentDatabase>(UnitManager.EditClothes) : (Action<GameObject, Landfall.TABS.CharacterItem, Landfall.TABS.PropItemData, Landfall.TABS.Unit, int, LandfallContentDatabase>)Delegate.Combine(new Action<GameObject, Landfall.TABS.CharacterItem, Landfall.TABS.PropItemData, Landfall.TABS.Unit, int, LandfallContentDatabase>(UnitManager.EditClothes), GOSLMA.EditClothes);
-            GOSLMA.EditCombatMoves = GOSLMA.EditCombatMoves == null ? new Action<GameObject, int, Landfall.TABS.Unit, LandfallContentDatabase>(UnitManager.EditCombatMoves) : (Action<GameObject, int, Landfall.TABS.Unit, LandfallContentDatabase>)Delegate.Combine(new Action<GameObject, int, Landfall.TABS.Unit, LandfallContentDatabase>(UnitManager.EditCombatMoves), GOSLMA.EditCombatMoves);
-            GOSLMA.CodeAfterSpawn = GOSLMA.CodeAfterSpawn == null ? new Action<Landfall.TABS.Unit, LandfallContentDatabase>(UnitManager.CodeAfterSpawn) : (Action<Landfall.TABS.Unit, LandfallContentDatabase>)Delegate.Combine(new Action<Landfall.TABS.Unit, LandfallContentDatabase>(UnitManager.CodeAfterSpawn), GOSLMA.CodeAfterSpawn);
-            GOSLMA.EditProjectiles = GOSLMA.EditProjectiles == null ? new Action<GameObject, ProjectileHit, Landfall.TABS.Unit, LandfallContentDatabase>(UnitManager.EditProjectiles) : (Action<GameObject, ProjectileHit, Landfall.TABS.Unit, LandfallContentDatabase>)Delegate.Combine(new Action<GameObject, ProjectileHit, Landfall.TABS.Unit, LandfallContentDatabase>(UnitManager.EditProjectiles), GOSLMA.EditProjectiles);
+            GOSLMA.EditClothes = UnitManager.EditClothes + GOSLMA.EditClothes;
+            GOSLMA.EditCombatMoves = UnitManager.EditCombatMoves + GOSLMA.EditCombatMoves;
+            GOSLMA.CodeAfterSpawn = UnitManager.CodeAfterSpawn + GOSLMA.CodeAfterSpawn;
+            GOSLMA.EditProjectiles = UnitManager.EditProjectiles + GOSLMA.EditProjectiles;
 
             
             // EditBlueprint is called once for each loaded UnitBlueprint, after Init has run.
             Landfall.TABS.UnitBlueprint[] array = Resources.FindObjectsOfTypeAll<Landfall.TABS.UnitBlueprint>();
-            for (int eachI = 0; eachI < array.Length; eachI++)
+            for (int i = 0; i < array.Length; i++)
             {
-                UnitManager.EditBlueprint(array[eachI], sourceLandfallContentDatabase);
+                UnitManager.EditBlueprint(array[i], sourceLandfallContentDatabase);
             }
         }
     }
