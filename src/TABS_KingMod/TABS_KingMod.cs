@@ -615,11 +615,11 @@ namespace TABS_KingMod
                 SLMA.UPool.MyPool.AddObject("Model", (GameObject)((Dictionary<string, Dictionary<string, object>>)SLMALoader.SDic)["bases"]["Humanoid"], true, HideFlags.DontSave, null, 99, true);
 
                 // 殊死一搏
-                GameObject Weapon = (GameObject)((Dictionary<string, Dictionary<string, object>>)SLMALoader.SDic)["weapons"]["Gauntlet"];
-                Weapon.AddComponent<Kill>();
+                GameObject gauntlet = (GameObject)((Dictionary<string, Dictionary<string, object>>)SLMALoader.SDic)["weapons"]["Gauntlet"];
+                gauntlet.AddComponent<Kill>();
 
                 firstUnit.health = 8000f;
-                firstUnit.RightWeapon =Weapon;
+                firstUnit.RightWeapon = gauntlet;
                 // Both hands read the same Gauntlet entry from SDic, so the left-hand weapon is
                 // the same object that Kill was added to.
                 firstUnit.LeftWeapon = (GameObject)((Dictionary<string, Dictionary<string, object>>)SLMALoader.SDic)["weapons"]["Gauntlet"];
