@@ -1,7 +1,7 @@
 public class Item : UnityEngine.MonoBehaviour
 {
     public string name;
-    public Item.ItemKind Kind;
+    public ItemKind Kind;
 
     /// <summary>
     /// Weapon is the zero value, so an unset Kind reads as Weapon.
